@@ -92,12 +92,15 @@ public sealed class MainForm : Form
         _trayIcon.DoubleClick += (_, _) => RestoreFromTray();
 
         // The order matters: `BuildUi` creates the controls that `WireEvents`' handlers,
-        // `RefreshAllUi` and `StartLocalHostIfServiceNotRunning` write to. Events are wired before
-        // the server starts, so status changes raised while it starts reach the header badges.
+        // `RefreshAllUi` and `StartLocalHostIfServiceNotRunning` write to. The handle is created
+        // and events are wired before the server starts, so the `BeginInvoke` of status changes
+        // raised while it starts works and reaches the header badges. Keep-awake is applied
+        // before `RefreshAllUi`, so the "24/7 Guard" badge shows the state it leaves.
         BuildUi();
+        CreateHandle();
         WireEvents();
-        RefreshAllUi();
         StartLocalHostIfServiceNotRunning();
+        RefreshAllUi();
     }
 
     private ContextMenuStrip BuildTrayMenu()
@@ -166,7 +169,7 @@ public sealed class MainForm : Form
 
         var lblSubtitle = new Label
         {
-            Text = "3-Layer Privacy (Device Trust + Fingerprint + Conditional IP/VPN Password) • 24/7 Lid-Closed Always-On",
+            Text = "3-Layer Privacy (Device Trust + Fingerprint + Conditional IP/VPN Password)\n• 24/7 Lid-Closed Always-On",
             ForeColor = TextMuted,
             AutoSize = true,
             Location = new Point(20, 42)
@@ -592,6 +595,9 @@ public sealed class MainForm : Form
         // on the UI thread without blocking the thread that raised it.
         _server.StatusChanged += status => BeginInvoke(() => _lblServerStatus.Text = "Server: " + status);
         _server.ActiveClientsChanged += count => BeginInvoke(() => _lblClients.Text = $"Connected: {count}");
+        // A session is counted once it is accepted, which has just paired a device or updated its
+        // last IP and time, so the device list is rebuilt too.
+        _server.ActiveClientsChanged += _ => BeginInvoke(RefreshSecurityUi);
 
         // The server awaits the returned task to decide whether to admit a connection. The task
         // stays pending until the user answers the dialog, and it completes with true only for
@@ -689,9 +695,12 @@ public sealed class MainForm : Form
         _lblPasswordState.Text = _store.HasMasterPassword ? "Master Password: SET (PBKDF2-SHA256 Protected)" : "Master Password: NOT SET (Required before pairing!)";
         _lblPasswordState.ForeColor = _store.HasMasterPassword ? AccentGreen : AccentRed;
 
-        _chkAllowLockScreen.Checked = _store.Config.AllowLockScreenAccess;
-        _chkConfirmNewDevice.Checked = _store.Config.RequirePcConfirmationForNewDevice;
-        _chkConfirmUnlocked.Checked = _store.Config.RequirePcConfirmationWhenUnlocked;
+        // All three values are read before any box is set: setting one box saves all three, which
+        // would otherwise overwrite the loaded values of the boxes not yet set.
+        var (allowLockScreen, confirmNewDevice, confirmUnlocked) = (_store.Config.AllowLockScreenAccess, _store.Config.RequirePcConfirmationForNewDevice, _store.Config.RequirePcConfirmationWhenUnlocked);
+        _chkAllowLockScreen.Checked = allowLockScreen;
+        _chkConfirmNewDevice.Checked = confirmNewDevice;
+        _chkConfirmUnlocked.Checked = confirmUnlocked;
 
         // The list is cleared and rebuilt on each call. Sub-item order must stay Name, ID, IP,
         // Last Seen, because the Revoke handler reads the ID at index 1.
