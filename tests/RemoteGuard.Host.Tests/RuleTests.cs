@@ -38,9 +38,10 @@ public sealed class RuleTests
         var log = new List<string>();
         tunnel.TunnelLog += l => { lock (log) log.Add(l); };
         await tunnel.StartQuickTunnelAsync(8765, "named-token");
-        await Task.Delay(500);
+        bool Connected() { lock (log) return log.Any(l => l.Contains("Registered tunnel connection")); }
+        for (int i = 0; i < 50 && !Connected(); i++) await Task.Delay(100);
+        Assert.True(Connected());
         Assert.True(tunnel.IsTunnelRunning);
-        lock (log) Assert.Contains(log, l => l.Contains("Registered tunnel connection"));
         Assert.Null(tunnel.PublicTunnelUrl);
     }
 

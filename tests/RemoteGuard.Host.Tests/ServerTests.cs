@@ -130,7 +130,7 @@ public sealed class ServerTests : IDisposable
         using var lockScreen = Process.Start(Path.Combine(TestEnv.StubsDir, "LogonUI"))!;
         try
         {
-            await Task.Delay(300);
+            for (int i = 0; i < 50 && Process.GetProcessesByName("LogonUI").Length == 0; i++) await Task.Delay(100);
             Assert.Contains("locked", (await AuthAsync(trusted)).GetProperty("reason").GetString());
             _store.Config.AllowLockScreenAccess = true;
             _store.SaveConfig();
