@@ -113,7 +113,11 @@ public sealed class SecurityStore
 
     /// <summary>The trusted device with this id whose stored hash matches the token, else null.</summary>
     public TrustedDevice? FindTrustedDevice(string deviceId, string? token)
-        => token == null ? null : Config.TrustedDevices.FirstOrDefault(d => d.DeviceId == deviceId && d.TokenHash == HashToken(token));
+    {
+        if (token == null) return null;
+        var hash = HashToken(token);
+        return Config.TrustedDevices.FirstOrDefault(d => d.DeviceId == deviceId && d.TokenHash == hash);
+    }
 
     /// <summary>
     /// Records an accepted connection. With `pair` the device gets a new token, replacing any earlier
