@@ -528,11 +528,13 @@ public sealed class MainForm : Form
         btnInstallSvc.Click += (_, _) =>
         {
             // The in-process server is stopped before the service is installed, so the dashboard
-            // is no longer hosting once the service takes over. The badges are refreshed
-            // afterwards, but the server badge is left to the server's own status event.
+            // is no longer hosting once the service takes over; if the install fails, the form
+            // hosts it again. The badges are refreshed afterwards, but the server badge is left
+            // to the server's own status event.
             _server.Stop();
             var (ok, msg) = RemoteGuardWindowsService.InstallAndStartService();
             MessageBox.Show(msg, "Windows Service", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Error);
+            if (!ok) StartLocalHostIfServiceNotRunning();
             RefreshStatusBadges();
         };
 

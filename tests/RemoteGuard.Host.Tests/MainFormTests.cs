@@ -185,6 +185,10 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(new[] { "Firewall", "Firewall" }, _dialogs);
         Assert.Contains($"localport={_store.Config.Port}", Assert.Single(File.ReadAllLines(TestEnv.StubState("netsh-rules"))));
 
+        File.WriteAllText(TestEnv.StubState("sc"), ""); // sc can't record the service, so the install fails
+        Click("Install & Start 24/7 Windows Service");
+        PumpUntil(() => Badge("Server:").Text == $"Server: Running on port {_store.Config.Port}");
+        File.Delete(TestEnv.StubState("sc"));
         Click("Install & Start 24/7 Windows Service");
         Assert.Equal("Service: Running", Badge("Service:").Text);
         Click("Stop & Uninstall Service");
