@@ -755,8 +755,8 @@ public sealed class MainForm : Form
 
         // The public tunnel address is preferred when there is one. Otherwise the first token of
         // the LAN box is used, which drops the bracketed LAN address.
-        var tunnelUrl = _tunnel.PublicTunnelUrl != null ? _tunnel.PublicTunnelUrl.Replace("https://", "wss://") + "/ws" : _txtLanUrl.Text.Split(' ')[0];
-        RenderQrCode(tunnelUrl, code);
+        var url = _tunnel.PublicTunnelUrl != null ? _tunnel.PublicTunnelUrl.Replace("https://", "wss://") + "/ws" : _txtLanUrl.Text.Split(' ')[0];
+        RenderQrCode(url, code);
     }
 
     private void RenderQrCode(string url, string code)
